@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+
+namespace WelvoZo
+{
+	/// <summary>
+	/// Summary description for OperaTemp
+	/// </summary>
+	public class OperaTempFileSource : TempFileSource
+	{
+        public OperaTempFileSource(int CacheAge) : base(CacheAge) { }
+
+		public override string Name{ get{return "Opera";} }
+
+        protected override void GetDirectories()
+        {
+            try
+            {
+                foreach (RegistryKey userKey in RegistryUtils.UserProfiles)
+                {
+                    log.Debug("Checking user profile " + userKey.ToString());
+                    string username = userKey.Name.Substring(userKey.Name.IndexOf(@"\") + 1);
+
+                    if (!RegistryUtils.AllProfiles.ContainsKey(username))
+                        continue;
+
+                    try
+                    {
+                        string path = "";
+                        path = RegistryUtils.AllProfiles[username];
+
+                        OSUtils.WinVersion winVer = OSUtils.Version;
+
+                        if (winVer >= OSUtils.WinVersion.Vista)
+                            path += @"\AppData\Local\Opera Software\Opera Stable";
+                        else
+                            path += @"\Application Data\Local\Opera Software\Opera Stable";
+
+                        log.Debug("Checking profile directory " + path);
+
+                        if (Directory.Exists(path))
+                        {
+                            DirectoryInfo di = new DirectoryInfo(path);
+
+                            foreach (DirectoryInfo diSub in di.GetDirectories())
+                            {
+                                if (diSub.Name.ToUpper() == "CACHE")
+                                    AddDirs(diSub.FullName);
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        log.Error("Error reading profile: " + ex.Message);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                log.Error(ex.Message);
+            }
+        }
+	}
+}
