@@ -16,8 +16,8 @@ namespace WelvoZo.Notify
 {
     static class Program
     {
-        private const string SettingsKey = @"SOFTWARE\WelvoZo";
-        private const string UserKey = @"Software\WelvoZo\Notify";
+        internal const string SettingsKey = @"SOFTWARE\WelvoZo";
+        internal const string UserKey = @"Software\WelvoZo\Notify";
 
         [DllImport("shell32.dll")]
         private static extern void SHChangeNotify(int eventId, uint flags, IntPtr item1, IntPtr item2);
@@ -270,9 +270,9 @@ namespace WelvoZo.Notify
         public enum Result { Dismissed, RemindTomorrow, Opened }
         private const string HelpUrl = "https://www.vendor.example/contact";
 
-        private static readonly Color Accent = Color.FromArgb(46, 124, 246);
-        private static readonly Color Ink = Color.FromArgb(29, 36, 51);
-        private static readonly Color Muted = Color.FromArgb(90, 98, 115);
+        internal static readonly Color Accent = Color.FromArgb(46, 124, 246);
+        internal static readonly Color Ink = Color.FromArgb(29, 36, 51);
+        internal static readonly Color Muted = Color.FromArgb(90, 98, 115);
         private static readonly Color Bad = Color.FromArgb(180, 35, 24);
         private static readonly Color Warn = Color.FromArgb(161, 92, 0);
 
@@ -396,7 +396,7 @@ namespace WelvoZo.Notify
                 e.Graphics.DrawRectangle(line, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
         }
 
-        private static Label Line(string text, int width, Font font, Color color, int top)
+        internal static Label Line(string text, int width, Font font, Color color, int top)
         {
             return new Label
             {
@@ -409,7 +409,7 @@ namespace WelvoZo.Notify
             };
         }
 
-        private static Button Button(string text, bool primary, EventHandler click)
+        internal static Button Button(string text, bool primary, EventHandler click)
         {
             var b = new Button
             {

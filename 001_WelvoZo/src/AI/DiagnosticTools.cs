@@ -255,7 +255,10 @@ namespace WelvoZo.AI
 
                 if (gateway != null) sb.AppendLine("  Ping router (" + gateway + "): " + PingHost(gateway));
                 else sb.AppendLine("  No router (default gateway) found.");
-                sb.AppendLine("  Ping internet (1.1.1.1): " + PingHost("1.1.1.1"));
+                string internet;
+                using (RegistryHelper settings = new RegistryHelper())
+                    internet = settings.GetString("PingHost") ?? "1.1.1.1";
+                sb.AppendLine("  Ping internet (" + internet + "): " + PingHost(internet));
                 try
                 {
                     Stopwatch sw = Stopwatch.StartNew();

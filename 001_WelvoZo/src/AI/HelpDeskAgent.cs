@@ -199,7 +199,7 @@ namespace WelvoZo.AI
                 Messages = messages,
                 OutputConfig = new BetaOutputConfig { Effort = Effort.Medium },
                 CacheControl = new BetaCacheControlEphemeral(),
-                Betas = [AnthropicBeta.EffortExitedExtendedThinking2026_02_12],
+                Betas = ["effort-exited-extended-thinking-2026-02-12"],
                 Fallbacks = new Default(),
             };
         }
