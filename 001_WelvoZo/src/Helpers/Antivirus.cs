@@ -52,7 +52,7 @@ namespace WelvoZo.Helpers
                     name = name,
                     listedOn = ((state >> 12) & 0xF) == 1,     // SECURITY_PRODUCT_STATE_ON
                     upToDate = ((state >> 4) & 0xF) == 0,      // SECURITY_PRODUCT_STATE_UPTODATE
-                    isDefender = kind == "AntiVirusProduct" && name.IndexOf("Defender", StringComparison.OrdinalIgnoreCase) >= 0
+                    isDefender = kind == "AntiVirusProduct" && System.Text.RegularExpressions.Regex.IsMatch(name, @"\bDefender\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
                 };
                 if (p.isDefender) { CheckDefender(p); result.products.Add(p); continue; }
 
