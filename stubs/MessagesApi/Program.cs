@@ -1,9 +1,10 @@
 // Stand-in for the Anthropic Messages API, which can't be had here: a plain, deterministic
 // "model" on http://127.0.0.1:<port>/ that answers POST /v1/messages in the API's JSON.
 //   mono MessagesApi.exe <port> <api key>
-// User text that names tools from the request's tools: a tool_use block for each, in the order
-// named, whose input is the text's name=value words. Tool results: text quoting the first line
-// of each. Anything else: text that repeats the question. A wrong x-api-key gets 401.
+// User text (of the messages since the model's last one) that names tools from the request's
+// tools: a tool_use block for each, in the order named, whose input is the text's name=value
+// words. Tool results: text quoting the first line of each. Anything else: text that repeats
+// the question. A wrong x-api-key gets 401.
 using System;
 using System.IO;
 using System.Linq;
@@ -47,10 +48,11 @@ namespace MessagesApi
 
         private static JObject Respond(JObject body)
         {
-            JToken content = body["messages"].Last["content"];
-            JArray blocks = content.Type == JTokenType.String
-                ? new JArray(new JObject { ["type"] = "text", ["text"] = content })
-                : (JArray)content;
+            // The user's turn: the messages after the last assistant one, merged as the API merges them.
+            var blocks = body["messages"].Reverse().TakeWhile(m => (string)m["role"] == "user").Reverse()
+                .SelectMany(m => m["content"].Type == JTokenType.String
+                    ? new JArray(new JObject { ["type"] = "text", ["text"] = m["content"] })
+                    : (JArray)m["content"]).ToList();
             var answer = new JArray();
             string stop = "end_turn";
 
