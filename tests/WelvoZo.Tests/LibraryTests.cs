@@ -106,6 +106,7 @@ public class StartupTests
         const string approved = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
         using (var reg = new Reg().Set(RegistryHive.CurrentUser, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "WelvoZoTestApp", "\"C:\\Apps\\Spotify.exe\" /minimized"))
         {
+            Assert.Contains("  WelvoZoTestApp: \"C:\\Apps\\Spotify.exe\" /minimized", DiagnosticTools.GetStartupPrograms());
             Func<StartupManager.Item> item = () => StartupManager.List().Single(i => i.id == "HKCU|WelvoZoTestApp");
             Assert.True(item().enabled);
             Assert.Equal("High", item().impact);
@@ -183,6 +184,26 @@ public class ReadingTests
                      CrashHistory.Describe(crashes));
         Assert.Equal("a memory problem: the memory (RAM) or a driver", CrashHistory.Meaning("0x0000004e"));
         Assert.Null(CrashHistory.Meaning(null));
+    }
+
+    [Fact]
+    public void MiniDumpsListsRecentDumpFilesNewestFirst()
+    {
+        string here = Directory.GetCurrentDirectory();
+        using (var dir = new Scratch())
+        {
+            // The Windows folder is "" here, so the code looks in Minidump under the current folder.
+            dir.File("Minidump/120926-7000-01.dmp", 2);
+            dir.File("Minidump/121026-7100-01.dmp", 1);
+            dir.File("Minidump/110126-6000-01.dmp", 40);
+            dir.File("Minidump/notes.txt", 1);
+            Directory.SetCurrentDirectory(dir.Dir);
+            try
+            {
+                Assert.Equal(new[] { "121026-7100-01.dmp", "120926-7000-01.dmp" }, CrashHistory.MiniDumps(7).Select(d => d.Split(' ')[0]));
+            }
+            finally { Directory.SetCurrentDirectory(here); }
+        }
     }
 
     [Fact]

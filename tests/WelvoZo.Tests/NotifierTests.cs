@@ -106,6 +106,7 @@ public class NotifierTests
                 Assert.Single(Notifier.Run(new[] { "/done", "/scheduled" }).Item2));
             Assert.StartsWith("PC Autotune updated itself\nPC Autotune is now version 1.2.3.",
                 Assert.Single(Notifier.Run(new[] { "/updated", "1.2.3" }).Item2));
+            Assert.Contains("A drive is failing", Assert.Single(Notifier.Run(new[] { "/test" }).Item2));
         }
     }
 }

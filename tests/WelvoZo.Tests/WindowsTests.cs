@@ -106,6 +106,8 @@ public class WindowsTests
             Assert.Contains("Dell Inc. Latitude 5430", summary);
             Assert.Contains("CPU: 12th Gen Intel(R) Core(TM) i5-1245U, 10 cores, current load 7%", summary);
 
+            Assert.Matches(@"Top programs by memory:\r?\n  \S.* MB", DiagnosticTools.GetTopProcesses());
+
             pc.Set("MSStorageDriver_FailurePredictStatus", "PredictFailure", true);
             string disks = DiagnosticTools.GetDiskHealth();
             Assert.Contains("KIOXIA KBG50ZNV512G: SSD, 477 GB, health Healthy", disks);
