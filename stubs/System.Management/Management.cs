@@ -156,8 +156,6 @@ namespace System.Management
             objects = found;
         }
 
-        public int Count { get { return objects.Count; } }
-
         public IEnumerator GetEnumerator()
         {
             return objects.GetEnumerator();
