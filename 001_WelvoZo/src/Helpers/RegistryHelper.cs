@@ -13,7 +13,7 @@ namespace WelvoZo.Helpers
         /// <summary>The value as text, or null when absent.</summary>
         public string GetString(string name)
         {
-            return Convert.ToString(key.GetValue(name));
+            return key.GetValue(name)?.ToString();
         }
 
         public void SetValue(string name, string value)
