@@ -46,24 +46,25 @@ namespace WelvoZo
             GetDirectories();
 
             DateTime cutoff = DateTime.Now.AddDays(-cacheAge);
+            string[] keep = ProtectedFiles;
             List<FileInfo> found = new List<FileInfo>();
             foreach (string dir in dirs)
-                AddFiles(new DirectoryInfo(dir), cutoff, found);
+                AddFiles(new DirectoryInfo(dir), cutoff, keep, found);
             return found.GroupBy(f => f.FullName).Select(g => g.First()).ToList();
         }
 
-        private void AddFiles(DirectoryInfo dir, DateTime cutoff, List<FileInfo> found)
+        private void AddFiles(DirectoryInfo dir, DateTime cutoff, string[] keep, List<FileInfo> found)
         {
             try
             {
                 foreach (FileInfo file in dir.GetFiles())
                 {
-                    if (ProtectedFiles.Contains(file.Name, StringComparer.OrdinalIgnoreCase)) continue;
+                    if (keep.Contains(file.Name, StringComparer.OrdinalIgnoreCase)) continue;
                     if (cacheAge > 0 && file.LastWriteTime > cutoff) continue;
                     found.Add(file);
                 }
                 foreach (DirectoryInfo sub in dir.GetDirectories())
-                    AddFiles(sub, cutoff, found);
+                    AddFiles(sub, cutoff, keep, found);
             }
             catch (Exception ex)
             {

@@ -56,13 +56,12 @@ namespace System.ServiceProcess
 
         public string DisplayName { get { return (string)Service(Machine.Load()).Attribute("DisplayName") ?? name; } }
 
-        public ServiceControllerStatus Status
+        public ServiceControllerStatus Status { get { return StatusOf(Service(Machine.Load())); } }
+
+        private static ServiceControllerStatus StatusOf(XElement service)
         {
-            get
-            {
-                string state = ((string)Service(Machine.Load()).Attribute("State") ?? "").Replace(" ", "");
-                return Enum.TryParse(state, true, out ServiceControllerStatus status) ? status : ServiceControllerStatus.Stopped;
-            }
+            string state = ((string)service.Attribute("State") ?? "").Replace(" ", "");
+            return Enum.TryParse(state, true, out ServiceControllerStatus status) ? status : ServiceControllerStatus.Stopped;
         }
 
         public ServiceStartMode StartType
@@ -90,7 +89,7 @@ namespace System.ServiceProcess
         {
             XDocument data = Machine.Load();
             XElement service = Service(data);
-            if (Status != from) throw new InvalidOperationException("Cannot " + (to == "Running" ? "start" : "stop") + " service " + name + " on computer '.'.");
+            if (StatusOf(service) != from) throw new InvalidOperationException("Cannot " + (to == "Running" ? "start" : "stop") + " service " + name + " on computer '.'.");
             service.SetAttributeValue("State", to);
             Machine.Save(data);
         }
