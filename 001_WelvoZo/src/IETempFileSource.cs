@@ -44,8 +44,11 @@ namespace WelvoZo
                             log.Debug("Reading IE registry key: " + keyShellFolders.ToString());
                             string path = Convert.ToString(keyShellFolders.GetValue("Cache"));
                             AddDirs(path);
+                            keyShellFolders.Close();
                         }
                     }
+                    else
+                        AddDirs(RegistryUtils.AllProfiles[username] + @"\AppData\Local\Microsoft\Windows\INetCache");
                 }
                 // Many *expected* permission and security exceptions might get caught here, so... don't worry about it.
                 catch (Exception ex)

@@ -35,7 +35,7 @@ namespace WelvoZo
                         if (winVer >= OSUtils.WinVersion.Vista)
                             path += @"\AppData\Local\Opera Software\Opera Stable";
                         else
-                            path += @"\Application Data\Local\Opera Software\Opera Stable";
+                            path += @"\Local Settings\Application Data\Opera Software\Opera Stable";
 
                         log.Debug("Checking profile directory " + path);
 

@@ -55,6 +55,7 @@ namespace WelvoZo
 
                             log.Info("Reading user registry key TMP: " + path);
                             AddDirs(path);
+                            keyEnvironment.Close();
                         }
                     }
                     catch (Exception ex)

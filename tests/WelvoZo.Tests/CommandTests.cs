@@ -37,12 +37,22 @@ public class CommandTests
     }
 
     [Fact]
-    public void AppUpdatesIsNotAvailableWithoutWinget()
+    public void AppUpdatesIsNotAvailableWithoutWingetOrWhenItStalls()
     {
         string path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", "/nowhere");
         try { Assert.False(AppUpdates.IsAvailable); }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
+
+        // A winget that hangs is stopped after --version's 30 seconds.
+        using (var dir = new Scratch())
+        {
+            File.WriteAllText(Path.Combine(dir.Dir, "winget"), "#!/bin/sh\nexec sleep 90\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(dir.Dir, "winget") + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", dir.Dir + ":" + path);
+            try { Assert.False(AppUpdates.IsAvailable); }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
+        }
     }
 
     [Fact]

@@ -72,6 +72,7 @@ namespace WelvoZo.AI
             foreach (Process p in Process.GetProcesses())
             {
                 try { before[p.Id] = p.TotalProcessorTime; } catch { }
+                p.Dispose();
             }
             System.Threading.Thread.Sleep(1000);
 
@@ -91,6 +92,7 @@ namespace WelvoZo.AI
                     byProcess.Add(new Tuple<string, double, long>(p.ProcessName, cpuPercent, p.WorkingSet64 / 1048576));
                 }
                 catch { }
+                finally { p.Dispose(); }
             }
 
             // The same program often appears as several processes (Chrome is one process per tab).

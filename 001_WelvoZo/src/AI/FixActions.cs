@@ -100,7 +100,7 @@ namespace WelvoZo.AI
       foreach (string root in roots.Distinct(StringComparer.OrdinalIgnoreCase).Where(Directory.Exists))
       {
         IEnumerable<string> files;
-        try { files = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories).ToList(); }
+        try { files = FilesUnder(root); }
         catch { continue; }
         foreach (string f in files)
         {
@@ -117,6 +117,19 @@ namespace WelvoZo.AI
         }
       }
       return $"Deleted {deleted} temporary file(s), freeing {freedBytes / (1024.0 * 1024.0):F1} MB.";
+    }
+
+    // Every file under folder; a subfolder that can't be read is skipped, not the whole folder.
+    private static List<string> FilesUnder(string folder)
+    {
+      var files = new List<string>();
+      try
+      {
+        files.AddRange(Directory.GetFiles(folder));
+        foreach (string sub in Directory.GetDirectories(folder)) files.AddRange(FilesUnder(sub));
+      }
+      catch { } // no access - skip
+      return files;
     }
 
     private static string RunCommand(string fileName, string arguments)

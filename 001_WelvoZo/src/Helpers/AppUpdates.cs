@@ -134,8 +134,8 @@ namespace WelvoZo.Helpers
             {
                 process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Append(e.Data).Append('\n'); };
                 process.BeginOutputReadLine();
-                process.StandardError.ReadToEnd();
-                if (!process.WaitForExit(timeoutSeconds * 1000)) { try { process.Kill(); } catch (Exception) { } return Tuple.Create(-1, output.ToString()); }
+                process.BeginErrorReadLine();
+                if (!process.WaitForExit(timeoutSeconds * 1000)) { try { process.Kill(); } catch (Exception) { } lock (output) return Tuple.Create(-1, output.ToString()); }
                 process.WaitForExit();
                 return Tuple.Create(process.ExitCode, output.ToString());
             }

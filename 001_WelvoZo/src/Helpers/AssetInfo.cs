@@ -69,7 +69,8 @@ namespace WelvoZo.Helpers
         private static IEnumerable<ManagementObject> Query(string query, string scope = @"root\cimv2")
         {
             using (ManagementObjectSearcher s = new ManagementObjectSearcher(scope, query))
-                return s.Get().Cast<ManagementObject>().ToList();
+            using (ManagementObjectCollection found = s.Get())
+                return found.Cast<ManagementObject>().ToList();
         }
 
         private static string Text(ManagementObject o, string property) =>
@@ -136,14 +137,17 @@ namespace WelvoZo.Helpers
 
             // Disk health and type where Windows storage management will say; the fixed
             // drive letters below are listed as well.
-            foreach (ManagementObject d in Query("SELECT FriendlyName, MediaType, Size, HealthStatus, BusType FROM MSFT_PhysicalDisk", @"root\Microsoft\Windows\Storage"))
+            IEnumerable<ManagementObject> disks = new ManagementObject[0];
+            try { disks = Query("SELECT FriendlyName, MediaType, Size, HealthStatus, BusType FROM MSFT_PhysicalDisk", @"root\Microsoft\Windows\Storage"); }
+            catch (Exception e) { Program.LogError("Computer info ReadDrives: " + e.Message); }
+            foreach (ManagementObject d in disks)
             {
                 int type = Convert.ToInt32(d["MediaType"]);
                 int bus = Convert.ToInt32(d["BusType"]);
                 int health = Convert.ToInt32(d["HealthStatus"]);
                 if (bus == 7) continue;        // skip USB sticks
                 string kind = bus == 17 ? "NVMe SSD" : (type == 4 ? "SSD" : type == 3 ? "Hard drive" : "Drive");
-                string state = health == 0 ? "Healthy" : health == 1 ? "Warning" : "Unhealthy";
+                string state = health == 0 ? "Healthy" : health == 1 ? "Warning" : health == 2 ? "Unhealthy" : "Unknown";
                 s.Add("Drive", Size(Convert.ToDouble(d["Size"])) + " " + kind + " · " + state + " (" + Text(d, "FriendlyName") + ")");
             }
             foreach (DriveInfo d in DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady))

@@ -30,7 +30,7 @@ namespace WelvoZo.Helpers
             using (var reader = new EventLogReader(new EventLogQuery("System", PathType.LogName, query)))
             {
                 EventRecord rec;
-                while ((rec = reader.ReadEvent()) != null && blueScreens.Count + unexpected.Count < 200)
+                while (blueScreens.Count + unexpected.Count < 200 && (rec = reader.ReadEvent()) != null)
                 {
                     using (rec)
                     {
