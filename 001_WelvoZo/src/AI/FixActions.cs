@@ -99,10 +99,7 @@ namespace WelvoZo.AI
       };
       foreach (string root in roots.Distinct(StringComparer.OrdinalIgnoreCase).Where(Directory.Exists))
       {
-        IEnumerable<string> files;
-        try { files = FilesUnder(root); }
-        catch { continue; }
-        foreach (string f in files)
+        foreach (string f in FilesUnder(root))
         {
           try
           {

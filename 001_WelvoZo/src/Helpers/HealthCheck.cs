@@ -81,8 +81,10 @@ namespace WelvoZo.Helpers
             var worst = 0;
             using (var searcher = new System.Management.ManagementObjectSearcher(@"root\Microsoft\Windows\Storage", "SELECT HealthStatus FROM MSFT_PhysicalDisk"))
                 foreach (System.Management.ManagementObject disk in searcher.Get())
-                    if (Convert.ToInt32(disk["HealthStatus"]) <= 2) // above 2 is unknown
-                        worst = Math.Max(worst, Convert.ToInt32(disk["HealthStatus"]));
+                {
+                    var health = Convert.ToInt32(disk["HealthStatus"]);
+                    if (health <= 2) worst = Math.Max(worst, health); // above 2 is unknown
+                }
             return worst >= 2 ? Make("Drive health", 15, "bad", "A drive reports it's failing. Back up your files now and call PC Autotune.", "contact", "Get help")
                 : worst == 1 ? Make("Drive health", 15, "warn", "A drive reports a warning. Make sure your files are backed up.", "aihelpdesk", "Ask the AI Help Desk")
                 : Make("Drive health", 15, "good", "Drives report no problems.");
