@@ -29,9 +29,7 @@ namespace WelvoZo
                     {
                         string path = RegistryUtils.AllProfiles[username];
 
-                        OSUtils.WinVersion winVer = OSUtils.Version;
-
-                        if (winVer >= OSUtils.WinVersion.Vista)
+                        if (OSUtils.Version >= OSUtils.WinVersion.Vista)
                             path += @"\AppData\Local\Mozilla\Firefox\Profiles";
                         else
                             path += @"\Application Data\Mozilla\Firefox\Profiles";

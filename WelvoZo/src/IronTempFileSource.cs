@@ -27,12 +27,9 @@ namespace WelvoZo
 
                     try
                     {
-                        string path = "";
-                        path = RegistryUtils.AllProfiles[username];
+                        string path = RegistryUtils.AllProfiles[username];
 
-                        OSUtils.WinVersion winVer = OSUtils.Version;
-
-                        if (winVer >= OSUtils.WinVersion.Vista)
+                        if (OSUtils.Version >= OSUtils.WinVersion.Vista)
                             path += @"\AppData\Local\Chromium\User Data\Default";
                         else
                             path += @"\Application Data\Chromium\User Data\Default";

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using Microsoft.Win32;
 
 namespace WelvoZo
@@ -17,9 +16,7 @@ namespace WelvoZo
         {
             try
             {
-                ArrayList users = RegistryUtils.UserProfiles;
-
-                foreach (RegistryKey keyUser in users)
+                foreach (RegistryKey keyUser in RegistryUtils.UserProfiles)
                 {
                     // Get the actual username suffix
                     string username = keyUser.Name.Substring(keyUser.Name.IndexOf(@"\") + 1);
