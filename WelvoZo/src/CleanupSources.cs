@@ -62,9 +62,7 @@ namespace WelvoZo
             // The machine's ProgramData folder.
             string programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             List<string> users = UserProfileFolders(windows);
-            List<TempFileSource> sources;
-
-            sources = new List<TempFileSource>();
+            List<TempFileSource> sources = new List<TempFileSource>();
 
             // Windows temp
             sources.Add(new FolderTempFileSource(TempFiles, "Windows temp folder", 1, new string[] { Path.Combine(windows, "Temp") }));
@@ -107,7 +105,7 @@ namespace WelvoZo
 
             // electron desktop apps (teams, discord, slack)
             foreach (string[] app in ElectronApps)
-                sources.Add(new FolderTempFileSource(AppCaches, app[0], 0, users.SelectMany(p => new string[] { "Cache", "Code Cache", "GPUCache" }.Select(c => Path.Combine(new string[] { p, "AppData", "Roaming", app[1], c })))));
+                sources.Add(new FolderTempFileSource(AppCaches, app[0], 0, users.SelectMany(p => new string[] { "Cache", "Code Cache", "GPUCache" }.Select(c => Path.Combine(p, "AppData", "Roaming", app[1], c)))));
 
             return sources;
         }

@@ -4,7 +4,7 @@ using System.IO;
 namespace WelvoZo
 {
     /// <summary>
-    /// The app's log, a timestamped line a message under LocalApplicationData\WelvoZo.
+    /// The app's log, a timestamped line per message under LocalApplicationData\WelvoZo.
     /// </summary>
     internal static class Program
     {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Management;
+using System.Text.RegularExpressions;
 
 namespace WelvoZo.Helpers
 {
@@ -52,7 +53,7 @@ namespace WelvoZo.Helpers
                     name = name,
                     listedOn = ((state >> 12) & 0xF) == 1,     // SECURITY_PRODUCT_STATE_ON
                     upToDate = ((state >> 4) & 0xF) == 0,      // SECURITY_PRODUCT_STATE_UPTODATE
-                    isDefender = kind == "AntiVirusProduct" && System.Text.RegularExpressions.Regex.IsMatch(name, @"\bDefender\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
+                    isDefender = kind == "AntiVirusProduct" && Regex.IsMatch(name, @"\bDefender\b", RegexOptions.IgnoreCase)
                 };
                 if (p.isDefender) { CheckDefender(p); result.products.Add(p); continue; }
 

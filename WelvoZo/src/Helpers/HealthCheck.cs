@@ -112,10 +112,10 @@ namespace WelvoZo.Helpers
         // From the last check-for-updates, which the Speed Up tab runs.
         private static Check AppUpdateCheck()
         {
-            var numbers = AppUpdates.LastCount();
-            if (numbers == null) return Make("App updates", 10, "warn", "Not checked recently. Outdated apps are a common way PCs get hacked.", "nav:speedup", "Check now");
-            return numbers >= 10 ? Make("App updates", 10, "bad", numbers + " apps have updates waiting.", "nav:speedup", "Update apps")
-                : numbers > 0 ? Make("App updates", 10, "warn", numbers + (numbers == 1 ? " app has an update" : " apps have updates") + " waiting.", "nav:speedup", "Update apps")
+            var count = AppUpdates.LastCount();
+            if (count == null) return Make("App updates", 10, "warn", "Not checked recently. Outdated apps are a common way PCs get hacked.", "nav:speedup", "Check now");
+            return count >= 10 ? Make("App updates", 10, "bad", count + " apps have updates waiting.", "nav:speedup", "Update apps")
+                : count > 0 ? Make("App updates", 10, "warn", count + (count == 1 ? " app has an update" : " apps have updates") + " waiting.", "nav:speedup", "Update apps")
                 : Make("App updates", 10, "good", "All apps are up to date.");
         }
 
